@@ -105,7 +105,7 @@ namespace WeatherControl
         public static bool Bool(P id) { return V[(int)id] > 0.5f; }
 
         /// <summary>Clamps + rounds to its own rules, fires Changed.</summary>
-        public static void Set(P id, float v, bool notify = true)
+        public static void Set(P id, float v, bool fireEvent = true)
         {
             PDef d = Defs[(int)id];
             if (v < d.Min) v = d.Min;
@@ -116,7 +116,7 @@ namespace WeatherControl
             // Changed.
             if (V[(int)id] == v) return;
             V[(int)id] = v;
-            if (notify && Changed != null) Changed(id);
+            if (fireEvent && Changed != null) Changed(id);
         }
 
         public static void ResetAll()

@@ -8,9 +8,32 @@ using UnityEngine.Rendering.Universal;
 using Il2CppSLZ.Marrow;
 using BMMenu = BoneLib.BoneMenu.Menu;
 
+[assembly: MelonInfo(typeof(WeatherControl.Main), "WeatherControl", "1.0.0", "WeatherControl")]
+
 namespace WeatherControl
 {
     #region Params
+
+    /// <summary>Parameter ids, in the order Params defines them: each is an index into Params.Defs and Params.V.</summary>
+    public enum P
+    {
+        Hour, AutoTime, DayLength, TimeIntensity, SunIntensity, AmbientBrightness, TransitionSpeed,
+        Clouds, Rain, Fog, Wind, Snow, Thunder, WeatherIntensity, IndoorDetect, Sounds, SoundVolume,
+        CloudStyle, CloudSize, CloudSpeed, CloudOpacity, CloudHigh, CloudSoft,
+        SkyStyle, SkyBrightness, SkyExposure, SkyRotation, SkyIntensity,
+        CustomZR, CustomZG, CustomZB, CustomHR, CustomHG, CustomHB,
+        SunManual, SunR, SunG, SunB, AmbManual, AmbR, AmbG, AmbB, FogManual, FogR, FogG, FogB,
+        Exposure, Contrast, Saturation, BloomManual, Bloom
+    }
+
+    /// <summary>A parameter's kind: Bool and Enum values are rounded to whole numbers.</summary>
+    public enum PK { Float, Bool, Enum }
+
+    /// <summary>One per cloud recipe in SkyDome.MakeRecipe.</summary>
+    public enum CloudStyle { StormDeck, Cirrus, AltoCumulus, Stratocumulus, FairWeather, CumulusDeck, Wall }
+
+    /// <summary>Clock follows the hour; Morning to Night pin the dome's hour; Custom uses the custom colours.</summary>
+    public enum SkyStyle { Clock, Morning, Noon, Sunset, Night, Overcast, Storm, Custom }
 
     public sealed class PDef
     {
