@@ -136,7 +136,7 @@ internal static class U
     }
 
     static readonly System.Collections.Generic.HashSet<string> Block = new System.Collections.Generic.HashSet<string>
-    { "transparentfx", "ignoreraycast", "water", "ui", "player", "nocollide", "enemycolliders", "socket", "plug", "playerandnpc", "feetonly", "feet",
+    { "transparentfx", "ignore raycast", "water", "ui", "player", "nocollide", "enemycolliders", "socket", "plug", "playerandnpc", "feetonly", "feet",
       "nofootball", "entitytracker", "beingtracker", "observertracker", "entitytrigger", "beingtrigger", "observertrigger", "background" };
 
     static Texture2D _white;

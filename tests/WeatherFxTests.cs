@@ -41,6 +41,22 @@ public class WeatherFxTests
     }
 
     [Fact]
+    public void NeitherTheRigItselfNorAnIgnoreRaycastLayerIsARoof()
+    {
+        Host.Set(Weather + "Snow intensity", "1");
+        var hat = new GameObject("Hat");
+        hat.transform.SetParent(Host.Camera.transform, false);
+        hat.transform.position = Host.Camera.transform.position + Vector3.up * 1f;
+        hat.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+        var trigger = new GameObject("Trigger") { layer = 2 };
+        trigger.transform.position = Host.Camera.transform.position + Vector3.up * 5f;
+        trigger.AddComponent<BoxCollider>();
+        Host.Wait(6f);
+        Object.Destroy(hat); Object.Destroy(trigger);
+        Assert.True(Host.Drawn()["WC_Snow"] > 850);
+    }
+
+    [Fact]
     public void ThunderFlashesThenRumblesAndNoThunderNeverFlashes()
     {
         for (int i = 0; i < 10 * 72; i++) { Host.Wait(Host.Step); Assert.Equal(0f, WeatherFx.Flash); }
