@@ -108,7 +108,7 @@ namespace WeatherControl
         public static void Set(P id, float v, bool fireEvent = true)
         {
             PDef d = Defs[(int)id];
-            if (v < d.Min) v = d.Min;
+            if (v < d.Min || float.IsNaN(v)) v = d.Min;
             if (v > d.Max) v = d.Max;
             // Math.Round rounds halves to even, so an Enum value of 2.5 stores 2 and 3.5 stores 4.
             if (d.Kind != PK.Float) v = (float)Math.Round(v);
@@ -162,7 +162,7 @@ namespace WeatherControl
                 P id;
                 if (!float.TryParse(parts[i].Substring(eq + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out val)) continue;
                 // Key names are matched case-sensitively against the P names.
-                if (!Enum.TryParse(key, out id)) continue;
+                if (!Enum.IsDefined(typeof(P), key) || !Enum.TryParse(key, out id)) continue;
                 // Set clamps stored values, so a record with an out-of-range value loads the
                 // nearest limit rather than failing.
                 Set(id, val, true);

@@ -77,7 +77,7 @@ namespace WeatherControl
         private static Il2CppStructArray<Color32> _cloudPx;
         private static float _nextCloudBuild;
         private static float _nextPaint;
-        private static float _scrollX, _scrollY;
+        private static float _scrollX, _scrollY, _scrollX2, _scrollY2;
 
         // Star sphere spin axis. The sky turns about the celestial pole
         // rather than straight up.
@@ -648,11 +648,12 @@ namespace WeatherControl
             _scrollX = Mathf.Repeat(_scrollX + s.windX * s.dt, 1f);
             _scrollY = Mathf.Repeat(_scrollY + s.windZ * s.dt, 1f);
             _cloudMat.mainTextureOffset = new Vector2(_scrollX, _scrollY);
-            // The high layer moves at 0.55 of the wind speed for parallax, and the 0.3 shift keeps
-            // the two layers from starting aligned.
-            _cloudMat2.mainTextureOffset = new Vector2(
-                Mathf.Repeat(_scrollX * 0.55f + 0.3f, 1f),
-                Mathf.Repeat(_scrollY * 0.55f, 1f));
+            // The high layer moves at 0.55 of the wind speed for parallax, with its own offsets so
+            // it does not jump when the low layer's offsets wrap, and the 0.3 shift keeps the two
+            // layers from starting aligned.
+            _scrollX2 = Mathf.Repeat(_scrollX2 + s.windX * 0.55f * s.dt, 1f);
+            _scrollY2 = Mathf.Repeat(_scrollY2 + s.windZ * 0.55f * s.dt, 1f);
+            _cloudMat2.mainTextureOffset = new Vector2(Mathf.Repeat(_scrollX2 + 0.3f, 1f), _scrollY2);
 
             float now = Time.realtimeSinceStartup;
             if (now >= _nextPaint)

@@ -479,7 +479,7 @@ namespace WeatherControl
                 RenderSettings.fog = true;
                 RenderSettings.fogMode = FogMode.ExponentialSquared;
                 RenderSettings.fogColor = Color.Lerp(oFogCol, Cl(RenderFog(l.fogCol, comp)), b);
-                RenderSettings.fogDensity = l.fogDen * b;
+                RenderSettings.fogDensity = Mathf.Lerp(oFog ? oFogDen : 0f, l.fogDen, b);
             }
             else if (_fogOurs)
             {
