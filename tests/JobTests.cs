@@ -91,12 +91,11 @@ public class JobTests
         Assert.Equal(fogOff, (RenderSettings.fog, RenderSettings.fogDensity));
     }
 
-    private static Material CloudMat(string name) =>
-        System.Array.Find(Object.FindObjectsOfType<MeshRenderer>(), m => m.name == name).sharedMaterial;
+    private static MeshRenderer Named(string name) => System.Array.Find(Object.FindObjectsOfType<MeshRenderer>(), m => m.name == name);
 
     private static float Cover()
     {
-        var px = ((Texture2D)CloudMat("WC_Clouds").mainTexture).GetPixels32();
+        var px = ((Texture2D)Named("WC_Clouds").sharedMaterial.mainTexture).GetPixels32();
         int n = 0;
         for (int i = 0; i < px.Length; i++) if (px[i].a > 0) n++;
         return (float)n / px.Length;
@@ -119,14 +118,14 @@ public class JobTests
         Assert.False(Host.Drawn().ContainsKey("WC_Clouds"));
         // In a steady wind the high layer drifts on smoothly while the low layer's offsets wrap.
         Host.Set(Weather + "Wind strength", "1"); Host.Set(Clouds + "Cloud speed", "4");
-        Material low = CloudMat("WC_Clouds"), high = CloudMat("WC_CloudsHigh");
+        Material low = Named("WC_Clouds").sharedMaterial, high = Named("WC_CloudsHigh").sharedMaterial;
         bool wrapped = false;
+        float Moved(float from, float to) => Mathf.Abs(Mathf.Repeat(to - from + 0.5f, 1f) - 0.5f);
         for (int i = 0; i < 40 * 72 && !wrapped; i++)
         {
             Vector2 l = low.mainTextureOffset, h = high.mainTextureOffset;
             Host.Wait(Host.Step);
             wrapped = low.mainTextureOffset.x < l.x - 0.5f || low.mainTextureOffset.y < l.y - 0.5f;
-            float Moved(float from, float to) => Mathf.Abs(Mathf.Repeat(to - from + 0.5f, 1f) - 0.5f);
             Assert.True(Moved(h.x, high.mainTextureOffset.x) < 0.01f && Moved(h.y, high.mainTextureOffset.y) < 0.01f, $"high layer jumped from ({h.x}, {h.y})");
         }
         Assert.True(wrapped);
@@ -135,7 +134,7 @@ public class JobTests
     [Fact]
     public void AFixedSkyPinsTheDomeWhileTheSunFollowsTheHourAndCustomAndRotationApply()
     {
-        var sunQuad = System.Array.Find(Object.FindObjectsOfType<MeshRenderer>(), m => m.name == "WC_Sun").transform;
+        var sunQuad = Named("WC_Sun").transform;
         Host.Set(Sky + "Sky", "Sunset"); Host.Set(Clock + "Hour (0-24)", "9"); Host.Wait(2f);
         Near(Astro.Dir(Astro.Elev(18.9f), Astro.Az(18.9f)) * 0.95f, sunQuad.localPosition);
         Near(SunForward(9f), Host.Sun.transform.rotation * Vector3.forward);
