@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Il2CppSLZ.Marrow;
-using BMMenu = BoneLib.BoneMenu.Menu;
 
 [assembly: MelonInfo(typeof(WeatherControl.Main), "WeatherControl", "1.0.0", "WeatherControl")]
 

@@ -24,8 +24,6 @@ namespace BoneLib
 
 namespace BoneLib.BoneMenu
 {
-    public static class Menu { }
-
     public class Element
     {
         public Element(string name) { ElementName = name; }
