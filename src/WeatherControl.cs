@@ -242,12 +242,12 @@ namespace WeatherControl
             else if (!_curInit) _curHour = Params.Get(P.Hour);
             else _curHour = MoveHour(_curHour, Params.Get(P.Hour), dt, 1.2f * k);
 
-            int skyStyle = Mathf.RoundToInt(Params.Get(P.SkyStyle));
+            var skyStyle = (SkyStyle)Mathf.RoundToInt(Params.Get(P.SkyStyle));
             float skyTarget = _curHour;
-            if (skyStyle == 1) skyTarget = 7.2f;
-            else if (skyStyle == 2) skyTarget = 12.5f;
-            else if (skyStyle == 3) skyTarget = 18.9f;
-            else if (skyStyle == 4) skyTarget = 23.5f;
+            if (skyStyle == SkyStyle.Morning) skyTarget = 7.2f;
+            else if (skyStyle == SkyStyle.Noon) skyTarget = 12.5f;
+            else if (skyStyle == SkyStyle.Sunset) skyTarget = 18.9f;
+            else if (skyStyle == SkyStyle.Night) skyTarget = 23.5f;
             // The sky keeps its own hour so fixed sky styles can pin the dome while lighting still
             // follows _curHour. Before the first computed look it jumps straight to the target.
             _curSkyHour = _curInit ? MoveHour(_curSkyHour, skyTarget, dt, 1.2f * k) : skyTarget;
@@ -330,7 +330,7 @@ namespace WeatherControl
             // Darkness at 1 halves the sky colours; it never blacks them out.
             float fd = 1f - 0.5f * dark;
             zen = zen * fd; hor = hor * fd; gnd = gnd * fd;
-            if (style == 6)
+            if (style == (int)SkyStyle.Storm)
             {
                 float tod = 0.25f + 0.75f * dayS;
                 zen = Vector3.Lerp(zen, new Vector3(0.10f, 0.12f, 0.13f) * tod, 0.6f);
@@ -347,7 +347,7 @@ namespace WeatherControl
 
         private static void Compute(Look t)
         {
-            int style = Mathf.RoundToInt(Params.Get(P.SkyStyle));
+            var style = (SkyStyle)Mathf.RoundToInt(Params.Get(P.SkyStyle));
             float strength = Params.Get(P.WeatherIntensity);
             float cloudsP = U.C01(Params.Get(P.Clouds) * strength);
             float rainP = U.C01(Params.Get(P.Rain) * strength);
@@ -356,13 +356,13 @@ namespace WeatherControl
             float snowP = U.C01(Params.Get(P.Snow) * strength);
             float thunderP = U.C01(Params.Get(P.Thunder) * strength);
 
-            // Each weather source implies some cloud cover, and the strongest one wins. Sky styles
-            // 5 and 6 raise the floor further.
+            // Each weather source implies some cloud cover, and the strongest one wins. Overcast and
+            // Storm skies raise the floor further.
             float clouds = Mathf.Max(Mathf.Max(cloudsP, rainP * 0.8f), Mathf.Max(snowP * 0.6f, thunderP * 0.9f));
-            if (style == 5) clouds = Mathf.Max(clouds, 0.75f);
-            if (style == 6) clouds = 1f;
+            if (style == SkyStyle.Overcast) clouds = Mathf.Max(clouds, 0.75f);
+            if (style == SkyStyle.Storm) clouds = 1f;
             float overcast = U.C01(clouds * 0.85f + rainP * 0.2f + snowP * 0.1f + fogP * 0.15f);
-            float darknessP = U.C01(rainP * 0.45f + thunderP * 0.4f + (style == 6 ? 0.55f : 0f) + clouds * 0.12f);
+            float darknessP = U.C01(rainP * 0.45f + thunderP * 0.4f + (style == SkyStyle.Storm ? 0.55f : 0f) + clouds * 0.12f);
 
             Astro.Sample(_curHour, _kw);
             Astro.Sample(_curSkyHour, _ks);
@@ -371,7 +371,7 @@ namespace WeatherControl
 
             Vector3 zen = _ks.zen, hor = _ks.hor;
             float stars = _ks.stars;
-            bool custom = style == 7;
+            bool custom = style == SkyStyle.Custom;
             if (custom)
             {
                 zen = new Vector3(Params.Get(P.CustomZR), Params.Get(P.CustomZG), Params.Get(P.CustomZB));
@@ -380,7 +380,7 @@ namespace WeatherControl
             }
             Vector3 gnd = hor * 0.45f;
 
-            WeatherTint(ref zen, ref hor, ref gnd, overcast, darknessP, snowP, custom, style, dayS);
+            WeatherTint(ref zen, ref hor, ref gnd, overcast, darknessP, snowP, custom, (int)style, dayS);
             t.zen = zen; t.hor = hor; t.gnd = gnd;
             // Heavy overcast or fog hides the stars. At overcast ≈ 0.91 the star term reaches
             // zero.
