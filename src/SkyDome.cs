@@ -498,26 +498,26 @@ namespace WeatherControl
             var r = new Recipe();
             switch (style)
             {
-                case 1:     // wispy cirrus streaks: fBm is already thin and elongated
+                case (int)CloudStyle.Cirrus: // wispy cirrus streaks: fBm is already thin and elongated
                     r.F1 = Fbm(CloudRes, 1337, 4, 4, 5);
                     // A null F2 makes the style single-layer, and Paint then keeps the high deck
                     // disabled.
                     r.F2 = null;
                     break;
-                case 2:     // alto cumulus lenticularis, no shading
+                case (int)CloudStyle.AltoCumulus: // alto cumulus lenticularis, no shading
                     r.F1 = BuildBlobs(11, 70, 0.025f, 0.11f, 1f, 3.2f, -1f, 0f, 0, 0);
                     r.F2 = BuildBlobs(23, 90, 0.012f, 0.04f, 3f, 7f,
                                       0.65f, 0.6f, 71, 33);
                     r.ThrA = 0.85f; r.ThrB = 0.05f; r.Edge = 0.22f; r.Thick = 0.5f; r.Dark2 = 0.2f; r.Op2 = 0.6f;
                     r.L2Base = 0.1f; r.L2Gain = 0.8f;
                     break;
-                case 3:     // stratocumulus
+                case (int)CloudStyle.Stratocumulus: // stratocumulus
                     r.F1 = BuildBlobs(31, 45, 0.04f, 0.10f, 1f, 1.6f, -1f, 0f, 13, 5);
                     r.F2 = BuildBlobs(37, 110, 0.012f, 0.03f, 1f, 1.5f, -1f, 0f,
                                       40, 90);
                     r.ThrA = 0.85f; r.ThrB = 0.1f; r.Edge = 0.16f; r.Thick = 0.5f; r.Dark1 = 0.5f; r.Dark2 = 0.2f; r.L2Base = 0.08f; r.L2Gain = 0.6f;
                     break;
-                case 4:     // heavy fair weather with the tops left in light
+                case (int)CloudStyle.FairWeather: // heavy fair weather with the tops left in light
                     r.F1 = BuildField(41, 2, 7, 3, 10, 18f);
                     r.F2 = BuildField(43, 2, 5, 4, 12, 22f);
                     r.ThrA = 0.9f; r.ThrB = 0.35f;
@@ -526,7 +526,7 @@ namespace WeatherControl
                     r.Op1 = 0.8f; r.Op2 = 0.6f;
                     r.L2Base = 0.1f; r.L2Gain = 0.8f;
                     break;
-                case 5:     // large single cumulus deck
+                case (int)CloudStyle.CumulusDeck: // large single cumulus deck
                     r.F1 = BuildField(51, 2, 2, 4, 4, 10f);
                     r.F2 = null;
                     // The threshold reaches 0 at amount of about 0.69, and from there this deck
@@ -535,7 +535,7 @@ namespace WeatherControl
                     r.Edge = 0.35f; r.Thick = 0.80f;
                     r.Dark1 = 0.55f;
                     break;
-                case 6:     // heavy dense and dark... wall cumulus
+                case (int)CloudStyle.Wall: // heavy dense and dark... wall cumulus
                     r.F1 = BuildField(61, 4, 4, 7, 7, 40f);
                     r.F2 = BuildField(63, 3, 3, 6, 6, 30f);
                     r.ThrA = 0.65f; r.ThrB = -0.20f;
