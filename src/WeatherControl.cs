@@ -265,7 +265,6 @@ namespace WeatherControl
             var windDir = new Vector3(Mathf.Sin(wa), 0f, Mathf.Cos(wa));
 
             UpdateIndoor(cam, dt, now);
-            float wIn = _indoor;
 
             float expX = look.ev * weight;
             Vector3 compS = Vector3.Lerp(Vector3.one, look.filter, weight);
@@ -277,7 +276,7 @@ namespace WeatherControl
             Vector3 comp = new Vector3(1f / (baseMul * Mathf.Max(0.2f, compS.x)), 1f / (baseMul * Mathf.Max(0.2f, compS.y)), 1f / (baseMul * Mathf.Max(0.2f, compS.z)));
 
             var render = RenderFog(look.fogCol, comp);
-            WeatherFx.Tick(look, cam.transform, render, weight, wIn, dt, windDir);
+            WeatherFx.Tick(look, cam.transform, render, weight, _indoor, dt, windDir);
             float flash = WeatherFx.Flash * weight;
 
             float rot = Params.Get(P.SkyRotation);
@@ -421,10 +420,10 @@ namespace WeatherControl
             float bright = Params.Get(P.AmbientBrightness);
             if (Params.Bool(P.AmbManual))
             {
-                Vector3 aSun = new Vector3(Params.Get(P.AmbR), Params.Get(P.AmbG), Params.Get(P.AmbB));
+                Vector3 ambC = new Vector3(Params.Get(P.AmbR), Params.Get(P.AmbG), Params.Get(P.AmbB));
                 // Manual ambient derives all three trilight bands from one colour at falling
                 // strengths: 1, 0.85, 0.6.
-                t.ambSky = aSun * bright; t.ambEq = aSun * (0.85f * bright); t.ambGnd = aSun * (0.6f * bright);
+                t.ambSky = ambC * bright; t.ambEq = ambC * (0.85f * bright); t.ambGnd = ambC * (0.6f * bright);
             }
             else
             {
@@ -489,15 +488,14 @@ namespace WeatherControl
 
             if (_sun != null)
             {
-                float h = Astro.Elev(_curHour);
-                var dir = Astro.Dir(h, Astro.Az(_curHour) + rot);
+                float el = Astro.Elev(_curHour);
+                var dir = Astro.Dir(el, Astro.Az(_curHour) + rot);
                 // Below the horizon the direction is flipped, so the one directional light is lit
                 // from the moon side.
-                if (h <= 0f) dir = -dir;
+                if (el <= 0f) dir = -dir;
                 // The light shines along its forward axis, so it faces away from the sky
                 // direction.
-                var rot2 = Quaternion.LookRotation(-dir);
-                _sun.transform.rotation = Quaternion.Slerp(oSunRot, rot2, b);
+                _sun.transform.rotation = Quaternion.Slerp(oSunRot, Quaternion.LookRotation(-dir), b);
                 _sun.color = Color.Lerp(oSunCol, Cl(l.lightCol), b);
                 // Intensity is a multiple of the level's own sun intensity, so levels with
                 // different base brightness keep their scale.
@@ -531,7 +529,7 @@ namespace WeatherControl
                 // past the hit. Any other hit within 25 m counts as a roof. Four rig hits in a row
                 // count as uncovered.
                 if (!Physics.Raycast(origin, Vector3.up, out RaycastHit hit, 25f, U.RoofMask, QueryTriggerInteraction.Ignore)) return false;
-                var col = hit.collider; var tr = col.transform;
+                var tr = hit.collider.transform;
                 if (player != null && tr.IsChildOf(player)) { origin = hit.point + Vector3.up * 0.05f; continue; }
                 return true;
             }
