@@ -198,25 +198,23 @@ namespace WeatherControl
                 float px = lon * w, py = (latRad / Mathf.PI + 0.5f) * h;
                 float m = Mathf.Pow(rng.Next(), 3f);   // most stars are dim
                 float core = 0.35f + 0.65f * m;
-                float rx = 0.7f + 1.5f * m;            // light splash radius
+                float ry = 0.7f + 1.5f * m;            // light splash radius
                 // horizontal radius compensates the map stretch along the parallel
                 float cl = Mathf.Max(0.15f, Mathf.Cos(latRad));
                 // Near the poles cos(latitude) goes to zero. The 0.15 floor limits the widening to
                 // about 6.7 times, e.g. a 2.2 px star becomes at most 14.7 px wide.
-                float ry = Mathf.Min(40f, rx / cl);
+                float rx = Mathf.Min(40f, ry / cl);
                 float tint = rng.Next();
                 byte r0 = 255, g0 = 255, b0 = 255;
                 if (tint < 0.25f) { r0 = 190; g0 = 210; b0 = 255; }
                 else if (tint > 0.85f) { r0 = 255; g0 = 225; b0 = 190; }
-                int rr = (int)Mathf.Ceil(ry) + 1, rc = (int)Mathf.Ceil(rx) + 1;
+                int rr = (int)Mathf.Ceil(rx) + 1, rc = (int)Mathf.Ceil(ry) + 1;
                 for (int oy = -rc; oy <= rc; oy++)
                 {
                     int y = (int)py + oy; if (y < 0 || y >= h) continue;
-                    // Here ry bounds the horizontal offsets and rx the vertical ones, so the
-                    // widened radius ry is the one applied along the parallel.
                     for (int ox = -rr; ox <= rr; ox++)
                     {
-                        float fx = ox / ry, fy = oy / rx;
+                        float fx = ox / rx, fy = oy / ry;
                         float rr2 = fx * fx + fy * fy;
                         // At rr2 = 1.4 the falloff is exp(-3.08), about 5% of the core, so the cut
                         // only drops a faint rim.
@@ -254,16 +252,15 @@ namespace WeatherControl
                     float corona = Mathf.Exp(-r * 7f) * 0.75f + Mathf.Exp(-r * 2.5f) * 0.25f;
                     float halo = corona * (1f - U.Sm(0.6f, 1f, r));
                     float a = Mathf.Clamp01(Mathf.Max(disc, halo * 0.55f));
-                    float gch = Mathf.Lerp(1f, 1f, disc);
-                    float bch = Mathf.Lerp(0.9f, 0.98f, disc);
-                    float rch = Mathf.Lerp(0.72f, 0.92f, disc);
-                    // The values named gch, bch and rch fill red, green and blue in that order. So
-                    // the corona is red 1, green 0.9, blue 0.72, and the disc is red 1, green
+                    float rch = 1f;
+                    float gch = Mathf.Lerp(0.9f, 0.98f, disc);
+                    float bch = Mathf.Lerp(0.72f, 0.92f, disc);
+                    // The corona is red 1, green 0.9, blue 0.72, and the disc is red 1, green
                     // 0.98, blue 0.92.
                     px[y * s + x] = new Color32(
+                        (byte)Mathf.RoundToInt(rch * 255f),
                         (byte)Mathf.RoundToInt(gch * 255f),
                         (byte)Mathf.RoundToInt(bch * 255f),
-                        (byte)Mathf.RoundToInt(rch * 255f),
                         (byte)Mathf.RoundToInt(a * 255f));
                 }
             return U.MakeTex(s, s, px, TextureWrapMode.Clamp);
@@ -304,15 +301,14 @@ namespace WeatherControl
                     if (r < 0.34f) halo = 0.22f;
                     float a = Mathf.Clamp01(Mathf.Max(disc, halo));
                     float m = 1f - spot * 0.28f;
-                    float gch = Mathf.Lerp(0.75f, 0.93f, disc) * m;
-                    float bch = Mathf.Lerp(0.8f, 0.94f, disc) * m;
-                    float rch = Mathf.Lerp(1f, 1f, disc) * Mathf.Lerp(1f, m, 0.5f);
-                    // Same channel order as the sun: gch goes to red, bch to green, rch to blue.
+                    float rch = Mathf.Lerp(0.75f, 0.93f, disc) * m;
+                    float gch = Mathf.Lerp(0.8f, 0.94f, disc) * m;
+                    float bch = Mathf.Lerp(1f, m, 0.5f);
                     // Spots darken red and green by up to 28% but blue by only 14%.
                     px[y * s + x] = new Color32(
+                        (byte)Mathf.RoundToInt(rch * 255f),
                         (byte)Mathf.RoundToInt(gch * 255f),
                         (byte)Mathf.RoundToInt(bch * 255f),
-                        (byte)Mathf.RoundToInt(rch * 255f),
                         (byte)Mathf.RoundToInt(a * 255f));
                 }
             return U.MakeTex(s, s, px, TextureWrapMode.Clamp);
